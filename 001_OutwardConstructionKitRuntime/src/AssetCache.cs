@@ -129,9 +129,9 @@ namespace OutwardConstructionKit.Runtime
                     if (want.path == "#environment")
                         totalBytes += builder.BuildPruned(prefix, "Environment", EnvironmentDonor.KeepChildren, "Season", file).Bytes;
                     else if (want.path == "#water")
-                        totalBytes += builder.BuildScriptHolder(prefix, "WaterRender", replaceShaders: true, outputFile: file).Bytes;
+                        totalBytes += builder.BuildScriptHolder(prefix, "WaterRender", largest: true, outputFile: file).Bytes;
                     else if (want.path == "#watersource")
-                        totalBytes += builder.BuildScriptHolder(prefix, "WaterSource", replaceShaders: false, outputFile: file).Bytes;
+                        totalBytes += builder.BuildScriptHolder(prefix, "WaterSource", largest: false, outputFile: file).Bytes;
                     else if (RegionManifest.IsTextureKey(want.path, out string textureFile))
                         totalBytes += builder.BuildTexturePointer(prefix, textureFile, file).Bytes;
                     else

@@ -242,10 +242,10 @@ namespace OutwardConstructionKit.Runtime
                          .Where(w => !string.IsNullOrEmpty(w.waterType)))
             {
                 // This result is the same on every pass of the loop, since it doesn't depend on
-                // the entry asked for. Types compare as enum names, ignoring case.
+                // the entry asked for. Types compare as enum names, ignoring case and the manifest's '#'.
                 string[] got = roots.SelectMany(r => r.GetComponentsInChildren<IWaterSource>(true))
                     .Select(w => w.WaterType.ToString()).Distinct().ToArray();
-                check("water asking to be " + asked.waterType + " is", got.Any(t => t.Equals(asked.waterType, System.StringComparison.OrdinalIgnoreCase)),
+                check("water asking to be " + asked.waterType + " is", got.Any(t => t.Equals(asked.waterType.TrimStart('#'), System.StringComparison.OrdinalIgnoreCase)),
                     string.Join(", ", got));
             }
         }

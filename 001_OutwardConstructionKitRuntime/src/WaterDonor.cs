@@ -246,9 +246,9 @@ namespace OutwardConstructionKit.Runtime
             {
                 try
                 {
-                    // Case-insensitive; a name that isn't a WaterType throws ArgumentException,
+                    // Case-insensitive, the manifest's '#' dropped; a name that isn't a WaterType throws ArgumentException,
                     // handled below.
-                    var type = (WaterType)Enum.Parse(typeof(WaterType), reference.waterType, true);
+                    var type = (WaterType)Enum.Parse(typeof(WaterType), reference.waterType.TrimStart('#'), true);
                     foreach (WaterSource wanted in source.GetComponentsInChildren<WaterSource>(true))
                     {
                         wanted.WaterType = type;
