@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using UnityEditor;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace TemplateMaker
 {
@@ -35,6 +36,7 @@ namespace TemplateMaker
                 root.AddComponent<BoxCollider>();
                 root.AddComponent<Camera>();
                 root.AddComponent<LODGroup>();
+                root.AddComponent<NavMeshAgent>();
                 root.AddComponent<TemplateScript>();
                 var ground = new GameObject("ock_ground");
                 ground.transform.SetParent(root.transform, false);
