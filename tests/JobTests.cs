@@ -29,6 +29,47 @@ namespace OutwardConstructionKit.Tests
 
         private string BepInExFile(string name) => Path.Combine(m_game.Root, "BepInEx", name);
 
+        private static T LoadFrom<T>(string file, string path) where T : UnityEngine.Object
+        {
+            return AssetBundle.LoadFromFile(file).LoadAsset<T>(path);
+        }
+
+        [Fact]
+        public void S00_Job8_ExtractorRemakesPiecesOfTheLevelsAsBundles()
+        {
+            var builder = new BundleBuilder(m_game.DataPath);
+            Func<string, string> file = name => Path.Combine(m_game.Root, "extracted", name);
+
+            builder.Build("level3", "Props/Rock", file("rock"));
+            GameObject rock = LoadFrom<GameObject>(file("rock"), BundleBuilder.PREFAB_PATH);
+            Assert.Equal("Rock", rock.name);
+            Assert.Null(rock.transform.parent);
+            Assert.Equal(new Vector3(5f, 0f, 5f), rock.transform.position);
+            Assert.True(builder.Build("level3", "Props/Barrel", file("barrel")).MeshBytes > 0);
+            Assert.True(LoadFrom<GameObject>(file("barrel"), BundleBuilder.PREFAB_PATH).GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+
+            builder.BuildScriptHolder("level3", "WaterRender", true, file("water"));
+            Assert.NotNull(LoadFrom<GameObject>(file("water"), BundleBuilder.PREFAB_PATH).GetComponent<WaterRender>());
+            builder.BuildScriptHolder("level3", "WaterSource", false, file("source"));
+            Assert.NotNull(LoadFrom<GameObject>(file("source"), BundleBuilder.PREFAB_PATH).GetComponent<WaterSource>());
+
+            builder.BuildPruned("level3", "Environment", EnvironmentDonor.KeepChildren, "Season", file("environment"));
+            string[] kept = LoadFrom<GameObject>(file("environment"), BundleBuilder.PREFAB_PATH).transform
+                .Cast<Transform>().Select(t => t.name).ToArray();
+            Assert.Contains("Summer", kept);
+            Assert.Contains("WindZone", kept);
+            Assert.DoesNotContain("TerrainChunks", kept);
+
+            builder.BuildTexturePointer("level3", "tex_ground_sand_d", file("texture"));
+            Assert.Equal("tex_ground_sand_d", LoadFrom<Texture2D>(file("texture"), BundleBuilder.POINTER_PATH).name);
+            builder.BuildShaderPointer("Custom/Water/CustomWater", file("shader"));
+            Assert.Equal("Custom/Water/CustomWater", LoadFrom<Shader>(file("shader"), BundleBuilder.POINTER_PATH).name);
+
+            Assert.Empty(builder.MissingClasses("level3", "Enemies/Bandit"));
+            Assert.Superset(new System.Collections.Generic.HashSet<string> { "Props/Rock", "Enemies/Bandit", RegionManifest.DefaultDoorModel.path },
+                new System.Collections.Generic.HashSet<string>(builder.CandidatePaths("level3")));
+        }
+
         [Fact]
         public void S01_Job1_LoadInstallsPacksAndRefusesBrokenOnes()
         {

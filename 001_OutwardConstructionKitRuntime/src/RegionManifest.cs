@@ -117,7 +117,7 @@ namespace OutwardConstructionKit.Runtime
                     props.Where(p => !cached(p.scene, p.path)).Select(p => p.scene),                                           // The props.
                     enemies.Where(e => !cached(e.scene, e.path)).Select(e => e.scene),                                         // The enemies.
                     groundLayers.Where(g => !cached(g.scene, TextureKey(g.diffuse)) || (g.normal.Length > 0 && !cached(g.scene, TextureKey(g.normal)))).Select(g => g.scene),  // The ground, per texture.
-                    water.Where(w => !cached(w.scene, WATER_KEY)).Select(w => w.scene) // The water.
+                    water.Where(w => !cached(w.scene, WATER_KEY) || !cached(w.scene, WATER_SOURCE_KEY)).Select(w => w.scene) // The water and its source.
                 }.SelectMany(s => s).Where(s => !string.IsNullOrEmpty(s)).Distinct();
         }
 
@@ -164,7 +164,7 @@ namespace OutwardConstructionKit.Runtime
                 else if (f[0] == "returndoor" && f.Length == 3 && KitPlugin.TryParseVector(f[1], out pos) &&
                          float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out yaw))
                     manifest.returnDoors.Add(new ReturnDoor { position = pos, rotationY = yaw });
-                else if (f[0] == "ground" && f.Length == 5) manifest.groundLayers.Add(new GroundLayer { scene = f[1], layer = f[2], diffuse = f[3], normal = f[4] });
+                else if (f[0] == "ground" && f.Length == 5) manifest.groundLayers.Add(new GroundLayer { scene = f[1], layer = f[2], diffuse = f[3], normal = f[4] == "-" ? "" : f[4] });
                 else if (f[0] == "water" && (f.Length == 5 || f.Length == 6) && KitPlugin.TryParseVector(f[2], out pos) &&
                          KitPlugin.TryParseVector(f[3], out size) &&
                          float.TryParse(f[4], NumberStyles.Float, CultureInfo.InvariantCulture, out yaw))

@@ -197,8 +197,8 @@ public static class GameHost
         Model("Barrel", props.transform, new Vector3(14f, 0f, 5f), kit.Barrel, kit.Prop, true);
 
         GameObject enemies = Make("Enemies", null, Vector3.zero);
-        GameObject bandit = Make("Bandit", enemies.transform, new Vector3(0f, 0f, 20f), typeof(Character), typeof(CharacterAI),
-            typeof(PhotonView), typeof(QuestEventOnDeath), typeof(AISquadMember), typeof(CharAIDisable), typeof(NavMeshAgent));
+        GameObject bandit = Make("Bandit", enemies.transform, new Vector3(0f, 0f, 20f), typeof(Character), typeof(CharacterController),
+            typeof(CharacterAI), typeof(PhotonView), typeof(QuestEventOnDeath), typeof(AISquadMember), typeof(CharAIDisable), typeof(NavMeshAgent));
         bandit.GetComponent<Character>().Name = "Bandit";
         bandit.GetComponent<Character>().SetUID(new UID("MonsoonBandit01"));
         bandit.GetComponent<PhotonView>().viewID = 1001;

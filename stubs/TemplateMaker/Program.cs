@@ -37,6 +37,7 @@ namespace TemplateMaker
                 root.AddComponent<Camera>();
                 root.AddComponent<LODGroup>();
                 root.AddComponent<NavMeshAgent>();
+                root.AddComponent<CharacterController>();
                 root.AddComponent<TemplateScript>();
                 var ground = new GameObject("ock_ground");
                 ground.transform.SetParent(root.transform, false);

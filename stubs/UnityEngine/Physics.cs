@@ -32,6 +32,11 @@ namespace UnityEngine
         public TerrainData terrainData { get => m_TerrainData; set => m_TerrainData = value; }
     }
 
+    // Only held: the game's characters carry one, and the extractor tells props by it.
+    public class CharacterController : Collider
+    {
+    }
+
     public struct RaycastHit
     {
         internal Vector3 m_Point, m_Normal;

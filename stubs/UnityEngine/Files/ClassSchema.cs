@@ -85,6 +85,9 @@ namespace UnityEngine
                 Map("m_Container", AssetInfo("second")), AssetInfo("m_MainAsset"), N("unsigned int", "m_RuntimeCompatibility"),
                 Str("m_AssetBundleName"), V("m_Dependencies", Str(""), true), A("bool", "m_IsStreamedSceneAssetBundle"),
                 N("int", "m_ExplicitDataLayout"), N("int", "m_PathFlags"), Map("m_SceneHashes", Str("second")));
+            Add(143, "CharacterController", typeof(CharacterController), "m_IsTrigger=isTrigger;m_Enabled=enabled",
+                Owner(), P("PhysicMaterial", "m_Material"), N("bool", "m_IsTrigger"), A("bool", "m_Enabled"), N("float", "m_Height"),
+                N("float", "m_Radius"));
             Add(154, "TerrainCollider", typeof(TerrainCollider), "m_IsTrigger=isTrigger;m_Enabled=enabled;m_TerrainData=terrainData",
                 Owner(), P("PhysicMaterial", "m_Material"), N("bool", "m_IsTrigger"), A("bool", "m_Enabled"),
                 P("TerrainData", "m_TerrainData"), A("bool", "m_EnableTreeColliders"));
