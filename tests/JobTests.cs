@@ -153,6 +153,7 @@ namespace OutwardConstructionKit.Tests
             Assert.Equal(spawns + 1, SpawnPointManager.Instance.SpawnPoints.Length);
             var door = GameObject.Find("OCK_Door_grove");
             Assert.Equal(new Vector3(0f, 0.5f, 3.6f), door.transform.position);
+            Assert.Equal(180f, door.transform.rotation.eulerAngles.y, 2);
             Assert.Equal(Grove.AreaId, (int)door.GetComponentInChildren<InteractionSwitchArea>().Area);
             Assert.Contains("[Notification] Door to The Grove placed.", m_game.Log);
         }
