@@ -29,6 +29,9 @@ namespace OutwardConstructionKit.Tests
 
         private string BepInExFile(string name) => Path.Combine(m_game.Root, "BepInEx", name);
 
+        // Beside the plugin, as the kit writes them.
+        private static string Probes => Path.Combine(Path.GetDirectoryName(typeof(KitPlugin).Assembly.Location), "probes");
+
         private static T LoadFrom<T>(string file, string path) where T : UnityEngine.Object
         {
             return AssetBundle.LoadFromFile(file).LoadAsset<T>(path);
@@ -110,6 +113,7 @@ namespace OutwardConstructionKit.Tests
         {
             // Job 10's probes and job 9's checks come with the level loads from here on.
             KitPlugin.Instance.ProbeScenes.Value = true;
+            if (Directory.Exists(Probes)) Directory.Delete(Probes, true);
             KitPlugin.Instance.SelfCheck.Value = true;
             PlayerSaveData save = SaveManager.Instance.CharacterSaves.First().MostRecentInstance.CharSave.PSave;
             save.AreaName = "OCK_Retired";
@@ -123,8 +127,7 @@ namespace OutwardConstructionKit.Tests
         [Fact]
         public void S06_Job10_ProbesAreWrittenForEachLevel()
         {
-            string probes = Path.Combine(Path.GetDirectoryName(typeof(KitPlugin).Assembly.Location), "probes");
-            Assert.True(File.Exists(Path.Combine(probes, "CierzoNewTerrain.txt")));
+            Assert.True(File.Exists(Path.Combine(Probes, "CierzoNewTerrain.txt")));
         }
 
         [Fact]
