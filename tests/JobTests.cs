@@ -195,6 +195,7 @@ namespace OutwardConstructionKit.Tests
             Character bandit = UnityEngine.Object.FindObjectsOfType<Character>().Single(c => c.gameObject.scene.name == "OCK_Grove" && !c.IsLocalPlayer);
             Assert.Equal(new Vector3(0f, 0f, 15f), bandit.transform.position);
             Assert.NotEqual("MonsoonBandit01", bandit.GetComponent<IUIDHolder>().HolderUID.Value);
+            Assert.True(bandit.transform.Find("AIRoot/AIState_Combat").gameObject.activeInHierarchy);
             Assert.Equal("Custom/Water/CustomWater",
                 m_game.InScene("Pond").Single().GetComponent<Renderer>().sharedMaterial.shader.name);
         }

@@ -168,8 +168,9 @@ namespace OutwardConstructionKit.Tests
             cached.Add("Berg|Enemies/Wolf");
             Assert.Empty(m.DonorScenes((s, p) => cached.Contains(s + "|" + p)));
 
-            // No environment named: nothing empty is listed.
-            Assert.Equal(new[] { "Cierzo" }, RegionManifest.Parse(new[] { "prop | Cierzo | Props/Rock | 0,0,0 | 0" }).DonorScenes());
+            // No environment named: nothing empty is listed, and the cache isn't asked about it.
+            Assert.Equal(new[] { "Cierzo" }, RegionManifest.Parse(new[] { "prop | Cierzo | Props/Rock | 0,0,0 | 0" })
+                .DonorScenes((s, p) => s == null ? throw new ArgumentNullException(nameof(s)) : false));
         }
 
         [Fact]

@@ -192,6 +192,7 @@ namespace OutwardConstructionKit.Runtime
             GameObject clone = UnityEngine.Object.Instantiate(cached, s_holder.transform);
             clone.name = cached.name;
             clone.SetActive(true);
+            RestoreAIStates(cached.GetComponent<Character>(), clone);
             RemoveDonorTies(clone);
             return clone;
         }

@@ -113,7 +113,7 @@ namespace OutwardConstructionKit.Runtime
             // scene is listed.
             var cached = isCached ?? ((Func<string, string, bool>)((scene, path) => false));
             return new[] {
-                    EnvironmentParts.All(part => cached(environmentDonor, part)) ? new string[0] : new[] { environmentDonor }, // The whole set of pieces, per part.
+                    string.IsNullOrEmpty(environmentDonor) || EnvironmentParts.All(part => cached(environmentDonor, part)) ? new string[0] : new[] { environmentDonor }, // The whole set of pieces, per part.
                     props.Where(p => !cached(p.scene, p.path)).Select(p => p.scene),                                           // The props.
                     enemies.Where(e => !cached(e.scene, e.path)).Select(e => e.scene),                                         // The enemies.
                     groundLayers.Where(g => !cached(g.scene, TextureKey(g.diffuse)) || (g.normal.Length > 0 && !cached(g.scene, TextureKey(g.normal)))).Select(g => g.scene),  // The ground, per texture.
