@@ -42,7 +42,7 @@ namespace OutwardConstructionKit.Example
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
             Paths.PluginPath = Path.Combine(Paths.BepInExRootPath, "plugins");
             Directory.CreateDirectory(Paths.ConfigPath);
-            SamplePack.Make(Path.Combine(Paths.PluginPath, "Grove"), Application.dataPath);
+            SamplePack.Make(Path.Combine(Paths.PluginPath, "Grove"));
 
             // Read before the plugin wakes, since the kit deletes the request as it starts.
             s_autoTest = File.Exists(Path.Combine(Paths.BepInExRootPath, AUTOTEST_FILE));

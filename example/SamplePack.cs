@@ -2,7 +2,7 @@
 // the stand-in editor and its manifest beside it. It is a user's input, made here at run time.
 using System;
 using System.IO;
-using System.Security.Cryptography;
+using OutwardConstructionKit.Runtime;
 using UnityEditor;
 using UnityEngine;
 
@@ -15,14 +15,14 @@ namespace OutwardConstructionKit.Example
         /// <summary>
         /// Writes the pack into the folder unless it's there already.
         /// </summary>
-        public static void Make(string folder, string dataPath)
+        public static void Make(string folder)
         {
             string bundle = Path.Combine(folder, "Grove");
             if (File.Exists(bundle)) return;
             Directory.CreateDirectory(folder);
             using (new EditScope())
                 BuildPipeline.WriteSceneBundle(bundle, SCENE, Scene());
-            File.WriteAllText(bundle + ".refs.txt", Manifest(dataPath));
+            File.WriteAllText(bundle + ".refs.txt", Manifest());
         }
 
         private static GameObject[] Scene()
@@ -72,12 +72,13 @@ namespace OutwardConstructionKit.Example
             return new Texture2D(4, 4) { name = name };
         }
 
-        private static string Manifest(string dataPath)
+        private static string Manifest()
         {
             return string.Join(Environment.NewLine, new[]
             {
                 "# The sample region: a grove that borrows Monsoon's look.",
-                "game | " + Fingerprint(dataPath),
+                // The game build the pack was made against, as the kit reckons it.
+                "game | " + RegionManifest.GameFingerprint(),
                 "environment | Monsoon",
                 "region | grove | The Grove",
                 "door | CierzoNewTerrain | -3,0,1 | 90",
@@ -91,14 +92,6 @@ namespace OutwardConstructionKit.Example
                 "item | 4999999 | 2,0,2 | 0,90,0",
                 "shader | GrovePond | Custom/Water/CustomWater",
             }) + Environment.NewLine;
-        }
-
-        // The game build the pack was made against, as the kit reckons it.
-        private static string Fingerprint(string dataPath)
-        {
-            using (SHA1 sha = SHA1.Create())
-                return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(dataPath, "globalgamemanagers"))))
-                    .Replace("-", "");
         }
     }
 }

@@ -33,8 +33,9 @@ namespace OutwardConstructionKit.Tests
         {
             Root = Path.Combine(Path.GetTempPath(), "ock-tests-" + Guid.NewGuid().ToString("N"));
             DataPath = GameHost.Install(Root);
+            Application.dataPath = DataPath;
             string plugins = Path.Combine(Root, "BepInEx", "plugins");
-            SamplePack.Make(Path.Combine(plugins, "Grove"), DataPath);
+            SamplePack.Make(Path.Combine(plugins, "Grove"));
             File.WriteAllText(Path.Combine(plugins, "Broken.refs.txt"), "region | broken | Broken" + Environment.NewLine);
             Directory.CreateDirectory(Path.Combine(plugins, "Twin"));
             File.Copy(Path.Combine(plugins, "Grove", "Grove"), Path.Combine(plugins, "Twin", "Twin"));

@@ -32,7 +32,7 @@ namespace OutwardConstructionKit.Tests
             string path = Path.Combine(Path.GetTempPath(), "ock_entrance_" + Path.GetRandomFileName() + ".cfg");
             try
             {
-                var config = new ConfigFile(path, false);
+                var config = new ConfigFile(path);
                 var region = new Region
                 {
                     DoorScene = config.Bind("Region r", "DoorScene", "", ""),

@@ -16,7 +16,7 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
         private readonly BepInPlugin m_owner;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata = null)
         {
             ConfigFilePath = configPath;
             m_owner = ownerMetadata;
@@ -36,10 +36,6 @@ namespace BepInEx.Configuration
                         m_saved[section + "\n" + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                     }
                 }
-            }
-            else if (saveOnInit)
-            {
-                Save();
             }
         }
 
@@ -118,10 +114,6 @@ namespace BepInEx.Configuration
             if (type == typeof(KeyboardShortcut))
             {
                 return KeyboardShortcut.Deserialize(text);
-            }
-            if (type.IsEnum)
-            {
-                return Enum.Parse(type, text, true);
             }
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
