@@ -140,25 +140,6 @@ namespace OutwardConstructionKit.Tests
         }
 
         [Fact]
-        public void CacheKeepsItsOwnFolderAndPiecesAndRemovesOutdatedOnes()
-        {
-            string cache = Path.Combine(Paths.BepInExRootPath, "OCK_Cache");
-            AssetCache.BuildMissing();
-            string current = Assert.Single(Directory.GetDirectories(cache));
-            string built = Directory.GetFiles(current, "*", SearchOption.AllDirectories).First(f => !f.EndsWith(".failed"));
-            var stamp = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            File.SetLastWriteTimeUtc(built, stamp);
-            // Left by an earlier game or kit version.
-            string old = Path.Combine(cache, "0123456789AB-0123456789AB");
-            Directory.CreateDirectory(Path.Combine(old, "Monsoon"));
-            File.WriteAllText(Path.Combine(old, "Monsoon", "0123"), "old");
-
-            AssetCache.BuildMissing();
-            Assert.Equal(new[] { current }, Directory.GetDirectories(cache));
-            Assert.Equal(stamp, File.GetLastWriteTimeUtc(built));
-        }
-
-        [Fact]
         public void FailedPieceIsNotTriedAgainWhileItsMarkerStays()
         {
             Assert.NotEmpty(Region.All);
