@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using AssetsTools.NET;
 using AssetsTools.NET.Extra;
-using BepInEx;
 using OutwardConstructionKit.Extractor;
 using OutwardConstructionKit.Runtime;
 using Xunit;
