@@ -141,7 +141,6 @@ namespace UnityEngine
         public static void Log(object message) => Application.Log(Text(message), null, LogType.Log);
         public static void LogWarning(object message) => Application.Log(Text(message), null, LogType.Warning);
         public static void LogError(object message) => Application.Log(Text(message), null, LogType.Error);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
 
         public static void LogException(Exception exception)
         {

@@ -147,7 +147,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         // ---- Instantiate ----
 

@@ -10,11 +10,8 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         bool m_done;
-        internal float m_progress;
 
         public bool isDone => m_done;
-        public float progress => m_done ? 1f : m_progress;
-        public bool allowSceneActivation { get; set; } = true;
 
         internal void Complete() => m_done = true;
     }
@@ -69,7 +66,6 @@ namespace UnityEngine.SceneManagement
         internal static readonly List<GameObject> s_filled = new List<GameObject>();
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
 
         internal static SceneData Data(int handle) => s_byHandle.TryGetValue(handle, out SceneData d) ? d : null;
 
@@ -123,14 +119,6 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneByName(string name)
         {
             return new Scene(s_scenes.Find(d => d.name == name || d.path == name)?.handle ?? 0);
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            if (s_scenes.Exists(s => s.name == sceneName)) throw new ArgumentException("A scene named '" + sceneName + "' already exists.");
-            SceneData d = NewScene(sceneName, "", -1, true);
-            d.loaded = true;
-            return new Scene(d.handle);
         }
 
         // Loads on the next frame, as Unity does.
@@ -193,7 +181,6 @@ namespace UnityEngine.SceneManagement
             s.loaded = false;
             s_scenes.Remove(s);
             if (s_active == s) s_active = null;
-            Debug.Safe(() => sceneUnloaded?.Invoke(new Scene(s.handle)));
             s_byHandle.Remove(s.handle);
         }
 
@@ -234,10 +221,9 @@ namespace UnityEngine.SceneManagement
             while (count-- > 0 && s_queue.Count > 0)
             {
                 Pending p = s_queue[0];
-                if (p.frames > 0 || !p.op.allowSceneActivation)
+                if (p.frames > 0)
                 {
                     p.frames--;
-                    p.op.m_progress = 0.9f;
                     return;
                 }
                 s_queue.RemoveAt(0);

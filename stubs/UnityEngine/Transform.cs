@@ -148,12 +148,6 @@ namespace UnityEngine
             return DivScale(Quaternion.Inverse(m_localRotation) * (q - m_localPosition), m_localScale);
         }
 
-        public Vector3 TransformVector(Vector3 v)
-        {
-            Vector3 local = m_localRotation * Vector3.Scale(m_localScale, v);
-            return m_parent == null ? local : m_parent.TransformVector(local);
-        }
-
         public Vector3 InverseTransformVector(Vector3 v)
         {
             Vector3 q = m_parent == null ? v : m_parent.InverseTransformVector(v);
