@@ -64,7 +64,7 @@ namespace AssetsTools.NET
             uint flags = reader.ReadUInt32();
             if ((flags & 0x3f) != 0 || (flags & 0x80) != 0 || compressedInfoSize != infoSize)
                 throw new InvalidDataException("Only uncompressed bundles with their block info first are supported.");
-            if (Version >= 7) Align16(reader);
+            if (Version >= 7) reader.Align(0, 16);
 
             reader.ReadBytes(16);
             int blocks = reader.ReadInt32();
@@ -84,14 +84,9 @@ namespace AssetsTools.NET
                 dirs.DirectoryInfos.Add(d);
             }
             BlockAndDirInfo = dirs;
-            if ((flags & BLOCK_INFO_PADDING) != 0) Align16(reader);
+            if ((flags & BLOCK_INFO_PADDING) != 0) reader.Align(0, 16);
             m_dataStart = reader.Position;
             reader.BigEndian = false;
-        }
-
-        private static void Align16(AssetsFileReader reader)
-        {
-            reader.Position = (reader.Position + 15) & ~15L;
         }
 
         // The entry's bytes as they will be written: its replacement, or what was read.

@@ -36,10 +36,10 @@ namespace AssetsTools.NET
         public override float ReadSingle() { return BitConverter.ToSingle(Ordered(4), 0); }
         public override double ReadDouble() { return BitConverter.ToDouble(Ordered(8), 0); }
 
-        public void Align(long start = 0)
+        public void Align(long start = 0, int to = 4)
         {
-            long rest = (Position - start) % 4;
-            if (rest != 0) Position += 4 - rest;
+            long rest = (Position - start) % to;
+            if (rest != 0) Position += to - rest;
         }
 
         public string ReadNullTerminated()

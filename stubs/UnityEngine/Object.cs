@@ -299,23 +299,8 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object
-        {
-            var list = new List<T>();
-            foreach (Object o in new List<Object>(Object.s_live.Values))
-            {
-                T t = o as T;
-                if (t != null && !o.m_destroyed) list.Add(t);
-            }
-            return list.ToArray();
-        }
-
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            var list = new List<Object>();
-            foreach (Object o in Object.s_live.Values) if (type.IsInstanceOfType(o)) list.Add(o);
-            return list.ToArray();
-        }
+        // A destroyed object leaves the registry as it's marked, so every entry is live.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_live.Values.OfType<T>().ToArray();
 
         // Nothing tracks references, so nothing is unloaded; the operation ends on the next frame.
         public static AsyncOperation UnloadUnusedAssets()

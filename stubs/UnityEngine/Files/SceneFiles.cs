@@ -9,22 +9,18 @@ namespace UnityEngine
 {
     internal static class SceneFiles
     {
-        static string s_settingsPath;
-        static DateTime s_settingsStamp;
+        static SerializedFile s_settingsFile;
         static string[] s_scenePaths = new string[0];
 
         // Scene paths in build order, from the BuildSettings object; read again when the file changes.
         internal static string[] BuildScenePaths()
         {
-            string path = Path.Combine(Application.dataPath ?? "", "globalgamemanagers");
-            if (!File.Exists(path)) return new string[0];
-            DateTime stamp = File.GetLastWriteTimeUtc(path);
-            if (path == s_settingsPath && stamp == s_settingsStamp) return s_scenePaths;
-            var file = new SerializedFile(File.ReadAllBytes(path), "globalgamemanagers", Application.dataPath, null, false);
+            SerializedFile file = SerializedFile.Shared(Path.Combine(Application.dataPath ?? "", "globalgamemanagers"));
+            if (file == null) return new string[0];
+            if (file == s_settingsFile) return s_scenePaths;
             AssetFileInfo info = file.File.AssetInfos.FirstOrDefault(i => i.TypeId == ClassSchema.BUILD_SETTINGS);
             s_scenePaths = info == null ? new string[0] : file.Value(info)["scenes.Array"].Children.Select(c => c.AsString).ToArray();
-            s_settingsPath = path;
-            s_settingsStamp = stamp;
+            s_settingsFile = file;
             return s_scenePaths;
         }
 

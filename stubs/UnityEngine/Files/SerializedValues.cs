@@ -24,12 +24,6 @@ namespace UnityEngine
             return f.TemplateField.Children.Count == 1 && f.TemplateField.Children[0].IsArray && f.Children.Count == 1 ? f.Children[0] : null;
         }
 
-        static bool HoldsBytes(AssetTypeValueField array)
-        {
-            AssetTypeTemplateField element = array.TemplateField.Children[1];
-            return element.Children.Count == 0 && element.ValueType == AssetValueType.UInt8;
-        }
-
         internal static void SetPointer(AssetTypeValueField f, AssetPPtr p)
         {
             f["m_FileID"].AsInt = p.FileId;
@@ -61,7 +55,7 @@ namespace UnityEngine
             {
                 IList list = v as IList;
                 if (list == null) return;
-                if (HoldsBytes(array))
+                if (array.TemplateField.IsByteArray)
                 {
                     var bytes = new byte[list.Count];
                     for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(list[i]);
@@ -99,12 +93,12 @@ namespace UnityEngine
             AssetTypeValueField array = ArrayOf(f);
             if (array != null)
             {
-                if (t == typeof(byte[]) && HoldsBytes(array)) return array.AsByteArray;
+                if (t == typeof(byte[]) && array.TemplateField.IsByteArray) return array.AsByteArray;
                 bool isArray = t.IsArray;
                 Type element = isArray ? t.GetElementType() : t.IsGenericType ? t.GetGenericArguments()[0] : null;
                 if (element == null) return null;
                 var items = new List<object>();
-                if (HoldsBytes(array)) foreach (byte b in array.AsByteArray) items.Add(Convert.ChangeType(b, element));
+                if (array.TemplateField.IsByteArray) foreach (byte b in array.AsByteArray) items.Add(Convert.ChangeType(b, element));
                 else foreach (AssetTypeValueField c in array.Children) items.Add(Get(c, element, resolve));
                 IList list = isArray ? (IList)System.Array.CreateInstance(element, items.Count) : (IList)Activator.CreateInstance(t);
                 for (int i = 0; i < items.Count; i++)
