@@ -50,7 +50,6 @@ public class AreaManager : MonoBehaviour
     private void Awake()
     {
         Instance = this;
-        m_areas.Clear();
         var areas = new List<Area>();
         for (int i = 0; i < SceneManager.sceneCountInBuildSettings; i++)
         {
@@ -81,7 +80,7 @@ public class AreaManager : MonoBehaviour
     public Area GetArea(int _areaId)
     {
         Area area;
-        return m_areas.TryGetValue(_areaId, out area) ? area : Areas.FirstOrDefault(a => a != null && a.ID == _areaId);
+        return m_areas.TryGetValue(_areaId, out area) ? area : null;
     }
 }
 
@@ -311,21 +310,10 @@ public class LocalizationManager : MonoBehaviour
 
 public class Global
 {
-    public static int FullEnvironmentMask = Mask("Default", "LargeEnvironment", "Terrain");
-    public static int WaterMask = Mask("Water");
+    public static int FullEnvironmentMask = LayerMask.GetMask("Default", "LargeEnvironment", "Terrain");
+    public static int WaterMask = LayerMask.GetMask("Water");
     public static Camera MainCamera;
     public static bool HideUI;
-
-    private static int Mask(params string[] layers)
-    {
-        int mask = 0;
-        foreach (string name in layers)
-        {
-            int layer = LayerMask.NameToLayer(name);
-            if (layer >= 0) mask |= 1 << layer;
-        }
-        return mask;
-    }
 }
 
 // ---- Saves, kept in memory ----

@@ -29,17 +29,14 @@ public class Hashtable : ExitGames.Client.Photon.Hashtable
 
 public class PhotonPlayer
 {
-    public PhotonPlayer(int id, bool isLocal, string nickName)
+    public PhotonPlayer(int id, string nickName)
     {
         ID = id;
-        IsLocal = isLocal;
         NickName = nickName;
     }
 
     public int ID { get; private set; }
-    public bool IsLocal { get; private set; }
     public string NickName { get; set; }
-    public bool IsMasterClient { get { return PhotonNetwork.masterClient == this; } }
     public ExitGames.Client.Photon.Hashtable CustomProperties { get; } = new ExitGames.Client.Photon.Hashtable();
 
     // A null value removes the property, as Photon does.
@@ -65,7 +62,7 @@ public static class PhotonNetwork
     private static readonly List<PhotonPlayer> s_players = new List<PhotonPlayer>();
     private static int s_lastId = 1;
 
-    public static PhotonPlayer player { get; private set; } = new PhotonPlayer(1, true, "Player");
+    public static PhotonPlayer player { get; private set; } = new PhotonPlayer(1, "Player");
     public static PhotonPlayer masterClient { get; private set; }
     public static bool inRoom { get; private set; }
     // Offline the local player is its own master.
@@ -94,7 +91,7 @@ public static class PhotonNetwork
         inRoom = true;
         if (!asHost)
         {
-            masterClient = new PhotonPlayer(++s_lastId, false, "Host");
+            masterClient = new PhotonPlayer(++s_lastId, "Host");
             s_players.Insert(0, masterClient);
         }
         if (NetworkLevelLoader.Instance != null) NetworkLevelLoader.Instance.OnJoinedRoom();
@@ -111,7 +108,7 @@ public static class PhotonNetwork
     public static PhotonPlayer AddRemotePlayer(string nickName, ExitGames.Client.Photon.Hashtable props)
     {
         if (!inRoom) JoinRoom(true);
-        var remote = new PhotonPlayer(++s_lastId, false, nickName);
+        var remote = new PhotonPlayer(++s_lastId, nickName);
         remote.SetCustomProperties(props);
         s_players.Add(remote);
         if (NetworkLevelLoader.Instance != null) NetworkLevelLoader.Instance.OnPhotonPlayerConnected(remote);

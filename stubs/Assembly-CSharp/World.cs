@@ -140,7 +140,7 @@ public class Character : MonoBehaviour, IUIDHolder
 
     public void SetUID(UID _uid)
     {
-        m_uid = _uid;
+        SetHolderUID(_uid);
     }
 
     public void SetHolderUID(UID _uid)

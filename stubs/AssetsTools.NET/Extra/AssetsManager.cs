@@ -32,7 +32,6 @@ namespace AssetsTools.NET.Extra
     public class AssetsManager
     {
         private readonly Dictionary<string, AssetsFileInstance> m_files = new Dictionary<string, AssetsFileInstance>();
-        private readonly List<Stream> m_streams = new List<Stream>();
 
         // Throws InvalidDataException when the stream holds no uncompressed UnityFS bundle.
         public BundleFileInstance LoadBundleFile(Stream stream, string path)
@@ -57,10 +56,7 @@ namespace AssetsTools.NET.Extra
         public AssetsFileInstance LoadAssetsFile(string path, bool loadDeps = false)
         {
             string full = Path.GetFullPath(path);
-            if (Cached(full) != null) return Cached(full);
-            Stream stream = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            m_streams.Add(stream);
-            return Load(stream, full);
+            return Cached(full) ?? Load(new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), full);
         }
 
         public AssetsFileInstance LoadAssetsFile(Stream stream, string path, bool loadDeps = false)
@@ -79,14 +75,6 @@ namespace AssetsTools.NET.Extra
             var file = new AssetsFile();
             file.Read(new AssetsFileReader(stream));
             return m_files[path] = new AssetsFileInstance { file = file, path = path, name = Path.GetFileName(path) };
-        }
-
-        // Closes every file this manager opened and forgets what it loaded.
-        public void UnloadAll()
-        {
-            foreach (Stream stream in m_streams) stream.Dispose();
-            m_streams.Clear();
-            m_files.Clear();
         }
     }
 }

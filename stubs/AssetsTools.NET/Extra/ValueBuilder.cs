@@ -31,12 +31,7 @@ namespace AssetsTools.NET.Extra
         // A new element for the given array field (its template's "data" child).
         public static AssetTypeValueField DefaultValueFieldFromArrayTemplate(AssetTypeValueField array)
         {
-            return DefaultValueFieldFromArrayTemplate(array.TemplateField);
-        }
-
-        public static AssetTypeValueField DefaultValueFieldFromArrayTemplate(AssetTypeTemplateField array)
-        {
-            return DefaultValueFieldFromTemplate(array.Children[1]);
+            return DefaultValueFieldFromTemplate(array.TemplateField.Children[1]);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AssetsTools.NET;
+using AssetsTools.NET.Extra;
 
 namespace UnityEngine
 {
@@ -25,10 +26,10 @@ namespace UnityEngine
 
         public static AssetBundle LoadFromFile(string path)
         {
-            var file = new AssetBundleFile();
+            AssetBundleFile file;
             try
             {
-                file.Read(new AssetsFileReader(new MemoryStream(File.ReadAllBytes(path))));
+                file = new AssetsManager().LoadBundleFile(path).file;
             }
             catch (Exception)
             {
@@ -42,7 +43,7 @@ namespace UnityEngine
                 return null;
             }
             var bundle = new AssetBundle { m_file = file, m_folder = Path.GetDirectoryName(Path.GetFullPath(path)) };
-            foreach (AssetBundleDirectoryInfo d in file.BlockAndDirInfo.DirectoryInfos.Where(d => (d.Flags & 4) != 0))
+            foreach (AssetBundleDirectoryInfo d in file.BlockAndDirInfo.DirectoryInfos.Where(d => (d.Flags & AssetBundleDirectoryInfo.SERIALIZED_FILE) != 0))
             {
                 SerializedFile entry = bundle.Entry(d.Name);
                 AssetFileInfo info = entry.File.AssetInfos.FirstOrDefault(i => i.TypeId == ClassSchema.ASSET_BUNDLE);
@@ -61,7 +62,7 @@ namespace UnityEngine
         {
             SerializedFile file;
             if (m_entries.TryGetValue(name, out file)) return file;
-            AssetBundleDirectoryInfo d = m_file.BlockAndDirInfo.DirectoryInfos.FirstOrDefault(e => e.Name == name && (e.Flags & 4) != 0);
+            AssetBundleDirectoryInfo d = m_file.BlockAndDirInfo.DirectoryInfos.FirstOrDefault(e => e.Name == name && (e.Flags & AssetBundleDirectoryInfo.SERIALIZED_FILE) != 0);
             if (d == null) return null;
             return m_entries[name] = new SerializedFile(m_file.GetEntryBytes(d), name, m_folder, this, false);
         }
