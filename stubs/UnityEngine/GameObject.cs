@@ -237,7 +237,7 @@ namespace UnityEngine
             }
         }
 
-        static void DisableTree(GameObject go)
+        internal static void DisableTree(GameObject go)
         {
             foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true))
             {

@@ -100,7 +100,7 @@ namespace UnityEngine
                 n[axis] = d[axis] > 0f ? -1f : 1f;
                 best = enter;
                 found = true;
-                hitInfo.m_Normal = (t.rotation * new Vector3(Div(n[0], s3.x), Div(n[1], s3.y), Div(n[2], s3.z))).normalized;
+                hitInfo.m_Normal = (t.rotation * Transform.DivScale(new Vector3(n[0], n[1], n[2]), s3)).normalized;
                 hitInfo.m_Point = origin + dir * enter;
                 hitInfo.m_Distance = enter;
                 hitInfo.m_Collider = box;
@@ -108,7 +108,6 @@ namespace UnityEngine
             return found;
         }
 
-        static float Div(float a, float b) => b == 0f ? 0f : a / b;
     }
 
     public struct LayerMask

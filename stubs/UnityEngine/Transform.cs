@@ -106,15 +106,11 @@ namespace UnityEngine
                 position = wp;
                 rotation = wr;
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
-                m_localScale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
+                m_localScale = DivScale(ws, ps);
             }
             bool nowActive = go.activeInHierarchy;
             if (!wasActive && nowActive) GameObject.WakeTree(go);
-            else if (wasActive && !nowActive)
-            {
-                foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true)) if (mb.m_onEnabled) mb.Disable();
-                Coroutine.StopInactive();
-            }
+            else if (wasActive && !nowActive) GameObject.DisableTree(go);
         }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -158,7 +154,7 @@ namespace UnityEngine
 
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        static Vector3 DivScale(Vector3 v, Vector3 s) => new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
+        internal static Vector3 DivScale(Vector3 v, Vector3 s) => new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
 
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
     }
