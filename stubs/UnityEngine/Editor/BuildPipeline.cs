@@ -211,10 +211,11 @@ namespace UnityEditor
             m_assets?.Flush();
         }
 
-        internal void AddRecord(long id, int classId, AssetTypeValueField value)
+        internal void AddRecord(long id, int classId, AssetTypeValueField value, Type script = null)
         {
-            AssetTypeTemplateField template = value.TemplateField;
-            var info = new AssetFileInfo { PathId = id, TypeIdOrIndex = TypeIndex(classId, null, template), TypeId = classId, OldTypeId = (ushort)classId };
+            int index = TypeIndex(classId, script, value.TemplateField);
+            var info = new AssetFileInfo { PathId = id, TypeIdOrIndex = index, TypeId = classId, OldTypeId = (ushort)classId,
+                ScriptTypeIndex = File.Metadata.TypeTreeTypes[index].ScriptTypeIndex };
             info.SetNewData(value.WriteToByteArray());
             File.Metadata.AddAssetInfo(info);
         }
@@ -255,14 +256,7 @@ namespace UnityEditor
             Type scriptType = o is MonoBehaviour ? o.GetType() : null;
             value = ValueBuilder.DefaultValueFieldFromTemplate(scriptType != null ? ScriptFields(scriptType) : schema.Fields);
             Fill(o, schema, value);
-            var info = new AssetFileInfo
-            {
-                PathId = id, TypeIdOrIndex = TypeIndex(schema.Id, scriptType, value.TemplateField), TypeId = schema.Id,
-                OldTypeId = (ushort)schema.Id,
-            };
-            info.ScriptTypeIndex = File.Metadata.TypeTreeTypes[info.TypeIdOrIndex].ScriptTypeIndex;
-            info.SetNewData(value.WriteToByteArray());
-            File.Metadata.AddAssetInfo(info);
+            AddRecord(id, schema.Id, value, scriptType);
             if (Remember) SerializedFile.s_origins.AddOrUpdate(o, new Origin { File = Name, PathId = id });
         }
 
