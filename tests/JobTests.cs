@@ -338,6 +338,9 @@ namespace OutwardConstructionKit.Tests
         {
             string log = RunExample("", "region grove\ntakeitems\ndieinregion\n", "");
             Assert.Contains("FINISHED, closing the game.", log);
+            // Travelling home after dying there waits for the new load before calling itself back.
+            int back = log.IndexOf("Back in CierzoNewTerrain", StringComparison.Ordinal);
+            Assert.InRange(log.LastIndexOf("[Loader] CierzoNewTerrain is loaded", StringComparison.Ordinal), log.IndexOf("Travelling to CierzoNewTerrain", StringComparison.Ordinal), back);
             string root = log.Substring(0, log.IndexOf(Environment.NewLine, StringComparison.Ordinal));
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(root, "BepInEx", "OCK_AutoTest"), "*.png"));
         }

@@ -355,6 +355,8 @@ namespace OutwardConstructionKit.Runtime
                 yield return new WaitForSecondsRealtime(3f);
             }
 
+            // Whoever takes over plays a character that can be hurt again.
+            Player().Invincible = false;
             Log(stay ? "FINISHED, staying open for a person to take over." : "FINISHED, closing the game.");
             // Without "stay", the run only quits when it finishes; a failed step stops the run and
             // leaves the game open.
@@ -487,6 +489,10 @@ namespace OutwardConstructionKit.Runtime
             CharacterManager.Instance.RequestAreaSwitch(Player(), area, 0, spawnPoint, 1.5f, string.Empty);
 
             bool arrived = false;
+            // The switch fades out before loading begins, and until then the scene being left may be
+            // the one asked for, so arriving is only looked for once loading is under way.
+            yield return WaitFor(() => !Loaded(), "loading " + sceneName + " has begun", r => arrived = r);
+            if (!arrived) { result(false); yield break; }
             yield return WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == sceneName
                                        && Player() != null && Loaded(),
                                  "arrived in " + sceneName, r => arrived = r);

@@ -69,7 +69,9 @@ namespace OutwardConstructionKit.Runtime
                 return;
 
             var templates = new List<GameObject>();
-            // An earlier entry for this scene is replaced, not added to.
+            // An earlier entry for this scene is replaced, not added to, and its templates go with it.
+            if (s_templates.TryGetValue(scene.name, out var earlier))
+                earlier.ForEach(UnityEngine.Object.Destroy);
             s_templates[scene.name] = templates;
             foreach (string part in RegionManifest.EnvironmentParts)
             {

@@ -78,7 +78,7 @@ namespace OutwardConstructionKit.Runtime
                 RegionItems.AddChecks(region, check);
                 CheckGround(region, roots, check);
                 CheckWater(region, roots, check);
-                CheckReturnDoors(region, check);
+                CheckReturnDoors(region, roots, check);
                 CheckShaders(roots, check);
             }
             catch (System.Exception exception)
@@ -279,7 +279,7 @@ namespace OutwardConstructionKit.Runtime
         // ------------------------------------------------------------------
         // A region needs a door leading back out.
         // ------------------------------------------------------------------
-        private static void CheckReturnDoors(Region region, System.Action<string, bool, string> check)
+        private static void CheckReturnDoors(Region region, GameObject[] roots, System.Action<string, bool, string> check)
         {
             // No return spawn was set up for this region.
             if (region.ReturnSpawnIndex.Value < 0)
@@ -290,10 +290,9 @@ namespace OutwardConstructionKit.Runtime
 
             // At least one door is expected, even when the manifest lists none.
             int expected = Mathf.Max(1, region.Manifest.returnDoors.Count);
-            // Only root objects of the active scene with exactly this name count, so a door nested
-            // under another object isn't found. The active scene may not be the region's own
-            // scene.
-            int placed = SceneManager.GetActiveScene().GetRootGameObjects().Count(r => r.name == "OCK_ReturnDoor");
+            // Only root objects of the region's own scene with exactly this name count, so a door
+            // nested under another object isn't found.
+            int placed = roots.Count(r => r.name == "OCK_ReturnDoor");
             check("has a way back", placed == expected, $"{placed} of {expected} return doors");
         }
     }

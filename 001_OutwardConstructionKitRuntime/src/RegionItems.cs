@@ -84,7 +84,8 @@ namespace OutwardConstructionKit.Runtime
 
         private static void PlaceAll(Region region)
         {
-            var placements = region.Manifest.items.ToDictionary(i => Key(region.Id, i), i => i);
+            // A line listed twice at one spot is one placement, so it's placed once.
+            var placements = region.Manifest.items.GroupBy(i => Key(region.Id, i)).ToDictionary(g => g.Key, g => g.First());
             // Keys of placements the manifest no longer lists are dropped, so the record only
             // holds current ones.
             s_placed.IntersectWith(placements.Keys);
@@ -195,13 +196,10 @@ namespace OutwardConstructionKit.Runtime
         [HarmonyPatch(typeof(EnvironmentSave), "ApplyData")]
         private static class ApplySavePatch
         {
-            private static void Postfix(EnvironmentSave __instance, bool __result)
+            private static void Postfix(EnvironmentSave __instance)
             {
-                // The record is read from the field only when ApplyData returned false.
-                if (!__result)
-                {
-                    s_placed = ReadRecord(__instance.DEPRECATED_MapSaveData);
-                }
+                // The record rides in the field whether or not ApplyData applied the rest.
+                s_placed = ReadRecord(__instance.DEPRECATED_MapSaveData);
             }
         }
 

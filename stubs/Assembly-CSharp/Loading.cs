@@ -153,9 +153,6 @@ public class NetworkLevelLoader : MonoBehaviour
             return;
         }
         m_loading = true;
-        IsOverallLoadingDone = false;
-        IsGameplayPaused = true;
-        m_continueAfterLoading = false;
         m_transitionSceneLoaded = false;
         m_levelToLoad = level;
         m_spawnPoint = spawnPoint;
@@ -167,9 +164,13 @@ public class NetworkLevelLoader : MonoBehaviour
         StartCoroutine(StartAfter(delay));
     }
 
+    // The screen fades out first; loading, and the pause after it, begin only then.
     private IEnumerator StartAfter(float delay)
     {
         if (delay > 0f) yield return new WaitForSecondsRealtime(delay);
+        IsOverallLoadingDone = false;
+        IsGameplayPaused = true;
+        m_continueAfterLoading = false;
         StartLoadLevel();
     }
 
@@ -383,12 +384,12 @@ public class EnvironmentSave
         ItemSaves = new List<ItemSave>(_elementSave.ItemSaves);
     }
 
-    // The stand-in keeps none of the game's own environment state (weather, doors...), so nothing is
-    // applied; the saved world items are put back by the ItemManager.
+    // The stand-in keeps none of the game's own environment state (weather, doors...), so nothing can
+    // fail to apply; the saved world items are put back by the ItemManager.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ApplyData()
     {
-        return false;
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
