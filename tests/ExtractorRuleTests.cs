@@ -41,6 +41,13 @@ namespace OutwardConstructionKit.Tests
             return path;
         }
 
+        private static AssetTypeValueField Read(AssetsFile file, AssetFileInfo info)
+        {
+            var template = new AssetTypeTemplateField();
+            template.FromTypeTree(file.Metadata.TypeTreeTypes[info.TypeIdOrIndex]);
+            return template.MakeValue(file.Reader, info.GetAbsoluteByteOffset(file));
+        }
+
         [Fact]
         public void WhatTheLevelLacksIsRefusedAndNothingIsWritten()
         {
@@ -112,14 +119,8 @@ namespace OutwardConstructionKit.Tests
             // component of Rock takes it, with the pointer from its GameObject.
             string level = AlteredMonsoon("level3_one", file =>
             {
-                AssetTypeValueField Read(AssetFileInfo info)
-                {
-                    var template = new AssetTypeTemplateField();
-                    template.FromTypeTree(file.Metadata.TypeTreeTypes[info.TypeIdOrIndex]);
-                    return template.MakeValue(file.Reader, info.GetAbsoluteByteOffset(file));
-                }
-                AssetFileInfo rock = file.AssetInfos.Single(i => i.TypeId == 1 && Read(i)["m_Name"].AsString == "Rock");
-                AssetTypeValueField value = Read(rock);
+                AssetFileInfo rock = file.AssetInfos.Single(i => i.TypeId == 1 && Read(file, i)["m_Name"].AsString == "Rock");
+                AssetTypeValueField value = Read(file, rock);
                 AssetTypeValueField last = value["m_Component.Array"].Children.Last()["component.m_PathID"];
                 file.AssetInfos.Single(i => i.PathId == last.AsLong).PathId = 1;
                 last.AsLong = 1;
@@ -130,6 +131,37 @@ namespace OutwardConstructionKit.Tests
             Assert.Contains("holds object 1",
                 Assert.Throws<NotSupportedException>(() => new BundleBuilder(m_game.DataPath).Build(level, "Props/Rock", output)).Message);
             Assert.False(File.Exists(output));
+        }
+
+        [Fact]
+        public void AKeptHolderUnderAnotherKeptHolderStaysUnderIt()
+        {
+            // In the copy, Summer hangs under Winter; its season comes first in the level's list.
+            string level = AlteredMonsoon("level3_nested", file =>
+            {
+                Func<string, AssetFileInfo> transformOf = name => file.AssetInfos.Where(i => i.TypeId == 4).Single(i =>
+                    Read(file, file.AssetInfos.Single(g => g.PathId == Read(file, i)["m_GameObject.m_PathID"].AsLong))["m_Name"].AsString == name);
+                AssetFileInfo summer = transformOf("Summer"), winter = transformOf("Winter"), seasons = transformOf("Seasons");
+                AssetTypeValueField value = Read(file, summer);
+                value["m_Father.m_PathID"].AsLong = winter.PathId;
+                summer.SetNewData(value.WriteToByteArray());
+                value = Read(file, seasons);
+                AssetTypeValueField moved = value["m_Children.Array"].Children.Single(c => c["m_PathID"].AsLong == summer.PathId);
+                value["m_Children.Array"].Children.Remove(moved);
+                seasons.SetNewData(value.WriteToByteArray());
+                value = Read(file, winter);
+                value["m_Children.Array"].Children.Add(moved);
+                winter.SetNewData(value.WriteToByteArray());
+            });
+
+            string output = Path.Combine(m_scratch, "nested");
+            new BundleBuilder(m_game.DataPath).BuildPruned(level, "Environment", EnvironmentDonor.KeepChildren, "Season", output);
+            // The root lists the kept children and Winter, and Summer only through Winter.
+            var manager = new AssetsManager();
+            BundleFileInstance bundle = manager.LoadBundleFile(output);
+            AssetsFile built = manager.LoadAssetsFileFromBundle(bundle, bundle.file.BlockAndDirInfo.DirectoryInfos[0].Name).file;
+            AssetTypeValueField root = built.AssetInfos.Where(i => i.TypeId == 4).Select(i => Read(built, i)).Single(t => t["m_Father.m_PathID"].AsLong == 0);
+            Assert.Equal(EnvironmentDonor.KeepChildren.Length + 1, root["m_Children.Array"].Children.Count);
         }
 
         private static string CacheFile(string scene, string path)

@@ -62,11 +62,17 @@ namespace OutwardConstructionKit.Tests
             Assert.Contains("Summer", kept);
             Assert.Contains("WindZone", kept);
             Assert.DoesNotContain("TerrainChunks", kept);
+            // A holder further down hangs from the root where it stood: the bandit's AI root, 20 m along z.
+            builder.BuildPruned("level3", "Enemies", new string[0], "AIRoot", file("airoot"));
+            Assert.Equal(new Vector3(0f, 0f, 20f), LoadFrom<GameObject>(file("airoot"), BundleBuilder.PREFAB_PATH).transform.Find("AIRoot").localPosition);
 
             builder.BuildTexturePointer("level3", "tex_ground_sand_d", file("texture"));
             Assert.Equal("tex_ground_sand_d", LoadFrom<Texture2D>(file("texture"), BundleBuilder.POINTER_PATH).name);
             builder.BuildShaderPointer("Custom/Water/CustomWater", file("shader"));
             Assert.Equal("Custom/Water/CustomWater", LoadFrom<Shader>(file("shader"), BundleBuilder.POINTER_PATH).name);
+            // A bare file name is written in the working folder.
+            builder.BuildShaderPointer("Custom/Water/CustomWater", "ock_bare_pointer");
+            File.Delete("ock_bare_pointer");
 
             Assert.Empty(builder.MissingClasses("level3", "Enemies/Bandit"));
             Assert.Superset(new System.Collections.Generic.HashSet<string> { "Props/Rock", "Enemies/Bandit", RegionManifest.DefaultDoorModel.path },

@@ -79,7 +79,8 @@ namespace OutwardConstructionKit.Tests
                 F("m_Label", "string", AssetValueType.String, true, Array(F("data", "char", AssetValueType.UInt8, false))),
                 F("m_Ids", "vector", none, false, Array(F("data", "int", AssetValueType.Int32, false))),
                 F("m_Bytes", "vector", none, false, Array(F("data", "UInt8", AssetValueType.UInt8, false))),
-                F("m_Points", "vector", none, false, Array(F("data", "Vector3", none, false, Xyz()))));
+                F("m_Points", "vector", none, false, Array(F("data", "Vector3", none, false, Xyz()))),
+                F("m_Marks", "vector", none, false, Array(F("data", "Mark", none, true, F("on", "bool", AssetValueType.Bool, false)))));
 
             // What the game's own types already name from Unity's common table.
             TypeTreeType known = F("Base", "MonoBehaviour", none, false,
@@ -110,6 +111,8 @@ namespace OutwardConstructionKit.Tests
                 "vector|m_Bytes|1|-1|4000|1", "Array|Array|2|-1|4000|1", "int|size|3|4|0|1", "UInt8|data|3|1|0|1",
                 "vector|m_Points|1|-1|0|1", "Array|Array|2|-1|0|1", "int|size|3|4|0|1", "Vector3f|data|3|12|0|1",
                 "float|x|4|4|0|1", "float|y|4|4|0|1", "float|z|4|4|0|1",
+                // An array of a struct marked aligned follows the struct's flag.
+                "vector|m_Marks|1|-1|0|1", "Array|Array|2|-1|4000|1", "int|size|3|4|0|1", "Mark|data|3|1|4000|1", "bool|on|4|1|0|1",
             };
             byte[] buffer = described.StringBufferBytes;
             string Text(uint offset, string text)

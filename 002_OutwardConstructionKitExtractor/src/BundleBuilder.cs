@@ -306,9 +306,9 @@ namespace OutwardConstructionKit.Extractor
                 {
                     file.Reader.Position = info.GetAbsoluteByteOffset(file);
                     // The name is read straight from the start of the texture's data: a length,
-                    // then UTF-8 bytes. Comparing lengths first skips reading most names.
+                    // then UTF-8 bytes. Comparing byte lengths first skips reading most names.
                     int nameLength = file.Reader.ReadInt32();
-                    if (nameLength != textureName.Length) continue;
+                    if (nameLength != System.Text.Encoding.UTF8.GetByteCount(textureName)) continue;
                     // Matching is exact and case-sensitive. The first match in search order wins.
                     if (System.Text.Encoding.UTF8.GetString(file.Reader.ReadBytes(nameLength)) != textureName) continue;
                     match = external;
@@ -406,7 +406,7 @@ namespace OutwardConstructionKit.Extractor
             // Writing to a temporary file first leaves any earlier output untouched if writing
             // fails.
             string temp = outputFile + ".tmp";
-            Directory.CreateDirectory(Path.GetDirectoryName(outputFile));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputFile)));
             using (AssetsFileWriter writer = new AssetsFileWriter(temp))
                 bundle.file.Write(writer);
             if (File.Exists(outputFile)) File.Delete(outputFile);
@@ -440,6 +440,15 @@ namespace OutwardConstructionKit.Extractor
                 // from the root.
                 if (owner != 0 && !keepsOwner) children.Add(owner);
             }
+            // An owner listed before a kept owner above it comes along with that one, so it isn't
+            // hung from the root as well.
+            Func<long, bool> underKept = c =>
+            {
+                for (long above = level.FatherOf[c]; above != 0 && above != root; above = level.FatherOf[above])
+                    if (children.Contains(above)) return true;
+                return false;
+            };
+            children.ExceptWith(children.Where(underKept).ToList());
 
             return BuildFrom(level, root, rootName, outputFile, children);
         }
@@ -704,11 +713,26 @@ namespace OutwardConstructionKit.Extractor
             if (info.PathId == root)
                 return RootTransformBytes(level, info);
 
-            // A kept child that isn't directly under the root is hung from the root.
+            // A kept child that isn't directly under the root is hung from the root, where it
+            // was: its placement becomes the product of those between the root and it.
             if (info.TypeId == 4 && m_onlyChildren != null && m_onlyChildren.Contains(info.PathId) && level.FatherOf[info.PathId] != root)
             {
+                Placement local = Placement.Identity;
+                for (long above = info.PathId; above != root; above = level.FatherOf[above])
+                {
+                    AssetTypeValueField v = Read(level.ById[above], file);
+                    local = new Placement
+                    {
+                        PX = v["m_LocalPosition.x"].AsFloat, PY = v["m_LocalPosition.y"].AsFloat, PZ = v["m_LocalPosition.z"].AsFloat,
+                        RX = v["m_LocalRotation.x"].AsFloat, RY = v["m_LocalRotation.y"].AsFloat, RZ = v["m_LocalRotation.z"].AsFloat, RW = v["m_LocalRotation.w"].AsFloat,
+                        SX = v["m_LocalScale.x"].AsFloat, SY = v["m_LocalScale.y"].AsFloat, SZ = v["m_LocalScale.z"].AsFloat
+                    }.Then(local);
+                }
                 AssetTypeValueField t = Read(info, file);
                 t["m_Father.m_PathID"].AsLong = root;
+                t["m_LocalPosition.x"].AsFloat = local.PX; t["m_LocalPosition.y"].AsFloat = local.PY; t["m_LocalPosition.z"].AsFloat = local.PZ;
+                t["m_LocalRotation.x"].AsFloat = local.RX; t["m_LocalRotation.y"].AsFloat = local.RY; t["m_LocalRotation.z"].AsFloat = local.RZ; t["m_LocalRotation.w"].AsFloat = local.RW;
+                t["m_LocalScale.x"].AsFloat = local.SX; t["m_LocalScale.y"].AsFloat = local.SY; t["m_LocalScale.z"].AsFloat = local.SZ;
                 return t.WriteToByteArray();
             }
 

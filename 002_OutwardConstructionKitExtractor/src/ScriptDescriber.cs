@@ -134,7 +134,8 @@ namespace OutwardConstructionKit.Extractor
                 // other structs follow the element's own flag.
                 return element.Type == "string"
                     || element.Type == "Keyframe"
-                    || element.ValueType != AssetValueType.None;
+                    || element.ValueType != AssetValueType.None
+                    || element.IsAligned;
             }
             // A vector of one-byte elements is aligned after its data.
             if (field.Type == "vector" && field.Children.Count == 1
