@@ -55,10 +55,10 @@ namespace TemplateMaker
         {
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                string extractor = Path.Combine(dir.FullName, "002_OutwardConstructionKitExtractor");
+                string extractor = Path.Combine(dir.FullName, "OutwardConstructionKit.Extractor");
                 if (Directory.Exists(extractor)) return Path.Combine(extractor, "ock_template");
             }
-            throw new DirectoryNotFoundException("Give the output file: no 002_OutwardConstructionKitExtractor above " + AppContext.BaseDirectory);
+            throw new DirectoryNotFoundException("Give the output file: no OutwardConstructionKit.Extractor above " + AppContext.BaseDirectory);
         }
     }
 }
