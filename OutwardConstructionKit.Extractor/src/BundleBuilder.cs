@@ -73,7 +73,7 @@ namespace OutwardConstructionKit.Extractor
         {
             AssetTypeTemplateField script = new AssetTypeTemplateField();
             // The MonoBehaviour base supplies the GameObject pointer and the enabled flag.
-            script.FromTypeTree(m_types[114]);
+            script.FromTypeTree(m_types[SCRIPT]);
             script.Type = "WindZone";
             script.Children = script.Children
                 .Where(c => c.Name == "m_GameObject" || c.Name == "m_Enabled").ToList();
@@ -144,11 +144,11 @@ namespace OutwardConstructionKit.Extractor
             LevelIndex level = new LevelIndex { File = file, ById = file.AssetInfos.ToDictionary(i => i.PathId) };
 
             // Class 1 is GameObject. Only names are needed from it.
-            foreach (AssetFileInfo info in file.AssetInfos.Where(i => i.TypeId == 1))
+            foreach (AssetFileInfo info in file.AssetInfos.Where(i => i.TypeId == GAME_OBJECT))
                 level.Names[info.PathId] = Read(info, file)["m_Name"].AsString;
 
             // Class 4 is Transform. A father id of 0 marks a root of the scene.
-            foreach (AssetFileInfo info in file.AssetInfos.Where(i => i.TypeId == 4))
+            foreach (AssetFileInfo info in file.AssetInfos.Where(i => i.TypeId == TRANSFORM))
             {
                 AssetTypeValueField value = Read(info, file);
                 long father = value["m_Father.m_PathID"].AsLong;
@@ -199,7 +199,7 @@ namespace OutwardConstructionKit.Extractor
             LevelIndex level = LevelFor(levelFile);
             // Class 114 is MonoBehaviour. Scripts whose GameObject has no transform give 0 and are
             // dropped.
-            List<long> candidates = level.File.AssetInfos.Where(i => i.TypeId == 114 && ClassOf(level, i) == scriptClass)
+            List<long> candidates = level.File.AssetInfos.Where(i => i.TypeId == SCRIPT && ClassOf(level, i) == scriptClass)
                 .Select(i => TransformOfScript(level, i)).Where(t => t != 0).ToList();
             if (candidates.Count == 0)
                 throw new InvalidDataException($"{levelFile} has nothing holding a {scriptClass}.");
@@ -235,7 +235,7 @@ namespace OutwardConstructionKit.Extractor
             AssetTypeValueField transform = Read(level.ById[t], level.File);
             AssetTypeValueField go = Read(level.ById[level.GameObjectOf[t]], level.File);
             bool has = go["m_Component.Array"].Children
-                .Any(c => level.ById[c["component.m_PathID"].AsLong].TypeId == 33);
+                .Any(c => level.ById[c["component.m_PathID"].AsLong].TypeId == MESH_FILTER);
             return has ? transform["m_LocalScale.x"].AsFloat : 0;
         };
 
@@ -302,7 +302,7 @@ namespace OutwardConstructionKit.Extractor
                 // Listed files that aren't present are skipped rather than failing.
                 if (!File.Exists(Path.Combine(m_gameData, external.PathName))) continue;
                 AssetsFile file = ScriptFileFor(external.PathName);
-                foreach (AssetFileInfo info in file.AssetInfos.Where(i => i.TypeId == 28))
+                foreach (AssetFileInfo info in file.AssetInfos.Where(i => i.TypeId == TEXTURE))
                 {
                     file.Reader.Position = info.GetAbsoluteByteOffset(file);
                     // The name is read straight from the start of the texture's data: a length,
@@ -331,7 +331,7 @@ namespace OutwardConstructionKit.Extractor
             {
                 string fileName = Path.GetFileName(path);
                 AssetsFile file = ScriptFileFor(fileName);
-                foreach (AssetFileInfo info in file.AssetInfos.Where(i => i.TypeId == 48))
+                foreach (AssetFileInfo info in file.AssetInfos.Where(i => i.TypeId == SHADER))
                 {
                     AssetTypeValueField shader = Read(info, file);
                     // The whole shader is parsed to get its name, which can be slow on large
@@ -352,7 +352,7 @@ namespace OutwardConstructionKit.Extractor
         {
             AssetsFile output = OpenTemplate(out BundleFileInstance bundle, out AssetBundleDirectoryInfo entry);
 
-            AssetFileInfo record = output.AssetInfos.First(i => i.TypeId == 142);
+            AssetFileInfo record = output.AssetInfos.First(i => i.TypeId == ASSET_BUNDLE);
             AssetTypeValueField value = Read(record, output);
 
             string name = Path.GetFileName(outputFile);
@@ -361,7 +361,7 @@ namespace OutwardConstructionKit.Extractor
             AssetTypeValueField preload = value["m_PreloadTable.Array"];
             preload.Children.Clear();
             AssetTypeValueField preloadEntry = ValueBuilder.DefaultValueFieldFromArrayTemplate(preload);
-            // File id 1 is the first external. Line 351 makes the target file the only external,
+            // File id 1 is the first external. The externals are set below to the target file alone,
             // so this points into it.
             preloadEntry["m_FileID"].AsInt = 1;
             preloadEntry["m_PathID"].AsLong = pathId;
@@ -385,11 +385,11 @@ namespace OutwardConstructionKit.Extractor
                 output.Metadata.RemoveAssetInfo(old);
             output.Metadata.Externals = new List<AssetsFileExternal> { external };
             output.Metadata.ScriptTypes = new List<AssetPPtr>();
-            output.Metadata.TypeTreeTypes = new List<TypeTreeType> { m_types[142] };
+            output.Metadata.TypeTreeTypes = new List<TypeTreeType> { m_types[ASSET_BUNDLE] };
 
             // Type index 0 is the bundle record's type, the only type this file holds.
-            AssetFileInfo info = new AssetFileInfo { PathId = 1, TypeIdOrIndex = 0, OldTypeId = 142,
-                ScriptTypeIndex = 0xffff, TypeId = 142 };
+            AssetFileInfo info = new AssetFileInfo { PathId = BUNDLE_RECORD_ID, TypeIdOrIndex = 0, OldTypeId = ASSET_BUNDLE,
+                ScriptTypeIndex = 0xffff, TypeId = ASSET_BUNDLE };
             info.SetNewData(bytes);
             output.Metadata.AddAssetInfo(info);
 
@@ -428,7 +428,7 @@ namespace OutwardConstructionKit.Extractor
 
             HashSet<long> children = new HashSet<long>(level.ChildrenOf[root]
                 .Where(c => keepChildren.Contains(NameOf(level, c))));
-            foreach (AssetFileInfo script in level.File.AssetInfos.Where(i => i.TypeId == 114 && ClassOf(level, i) == keepHolding))
+            foreach (AssetFileInfo script in level.File.AssetInfos.Where(i => i.TypeId == SCRIPT && ClassOf(level, i) == keepHolding))
             {
                 long owner = TransformOfScript(level, script);
                 bool keepsOwner = owner == root;
@@ -503,18 +503,18 @@ namespace OutwardConstructionKit.Extractor
 
                 // Scripts are checked against their stored bytes before their description replaces
                 // the template's generic one. A mismatch stops the whole build.
-                if (source.TypeId == 114) CheckAndDescribeScript(level, keep, oldIndex, source, type, report);
+                if (source.TypeId == SCRIPT) CheckAndDescribeScript(level, keep, oldIndex, source, type, report);
             }
-            types.Add(m_types[142]);
+            types.Add(m_types[ASSET_BUNDLE]);
             meta.TypeTreeTypes = types;
 
             // Path id 1 is reserved for the bundle record, so a hierarchy that already uses it
             // can't be copied with its ids unchanged.
-            if (keep.Contains(1))
-                throw new NotSupportedException($"'{hierarchyPath}' holds object {1}, which a bundle needs for itself.");
+            if (keep.Contains(BUNDLE_RECORD_ID))
+                throw new NotSupportedException($"'{hierarchyPath}' holds object {BUNDLE_RECORD_ID}, which a bundle needs for itself.");
 
-            AssetFileInfo bundleInfo = new AssetFileInfo { PathId = 1, TypeIdOrIndex = types.Count - 1, OldTypeId = 142,
-                ScriptTypeIndex = 0xffff, TypeId = 142 };
+            AssetFileInfo bundleInfo = new AssetFileInfo { PathId = BUNDLE_RECORD_ID, TypeIdOrIndex = types.Count - 1, OldTypeId = ASSET_BUNDLE,
+                ScriptTypeIndex = 0xffff, TypeId = ASSET_BUNDLE };
             bundleInfo.SetNewData(record);
             meta.AddAssetInfo(bundleInfo);
 
@@ -588,8 +588,8 @@ namespace OutwardConstructionKit.Extractor
                 AssetFileInfo info = level.ById[queue.Dequeue()];
 
                 // The pointers held by scripts and meshes aren't followed.
-                if (info.TypeId == 114) continue;
-                if (info.TypeId == 43) continue;
+                if (info.TypeId == SCRIPT) continue;
+                if (info.TypeId == MESH) continue;
                 // Classes the template can't describe are still kept but can't be read, so their
                 // pointers aren't followed. BuildFrom then rejects them by id.
                 if (!m_types.ContainsKey(info.TypeId)) continue;
@@ -604,7 +604,7 @@ namespace OutwardConstructionKit.Extractor
                     // GameObjects, transforms and scripts come in only through the hierarchy walk.
                     // A pointer to one elsewhere in the level doesn't pull it in, along with
                     // everything it holds.
-                    if (target.TypeId == 1 || target.TypeId == 4 || target.TypeId == 114) return;
+                    if (target.TypeId == GAME_OBJECT || target.TypeId == TRANSFORM || target.TypeId == SCRIPT) return;
                     enqueue(target.PathId);
                 });
             }
@@ -624,7 +624,7 @@ namespace OutwardConstructionKit.Extractor
 
         private byte[] MakeBundleRecord(AssetsFile template, HashSet<long> keep, long mainObject, string name)
         {
-            AssetFileInfo record = template.AssetInfos.First(i => i.TypeId == 142);
+            AssetFileInfo record = template.AssetInfos.First(i => i.TypeId == ASSET_BUNDLE);
             AssetTypeValueField value = Read(record, template);
             value["m_Name"].AsString = name;
             value["m_AssetBundleName"].AsString = name;
@@ -695,7 +695,7 @@ namespace OutwardConstructionKit.Extractor
             // the file name.
             if (!assembly.EndsWith(".dll")) assembly += ".dll";
             AssetTypeTemplateField baseField = new AssetTypeTemplateField();
-            baseField.FromTypeTree(m_types[114]);
+            baseField.FromTypeTree(m_types[SCRIPT]);
             // Script fields are appended to the MonoBehaviour base description read from the
             // game's managed assemblies. A null result means the class couldn't be described.
             known = m_scriptReader.GetTemplateField(baseField, assembly, ns, cls, new UnityVersion(level.File.Metadata.UnityVersion));
@@ -715,7 +715,7 @@ namespace OutwardConstructionKit.Extractor
 
             // A kept child that isn't directly under the root is hung from the root, where it
             // was: its placement becomes the product of those between the root and it.
-            if (info.TypeId == 4 && m_onlyChildren != null && m_onlyChildren.Contains(info.PathId) && level.FatherOf[info.PathId] != root)
+            if (info.TypeId == TRANSFORM && m_onlyChildren != null && m_onlyChildren.Contains(info.PathId) && level.FatherOf[info.PathId] != root)
             {
                 Placement local = Placement.Identity;
                 for (long above = info.PathId; above != root; above = level.FatherOf[above])
@@ -736,7 +736,7 @@ namespace OutwardConstructionKit.Extractor
                 return t.WriteToByteArray();
             }
 
-            if (info.TypeId == 43)
+            if (info.TypeId == MESH)
             {
                 // A mesh whose data sits in a separate resource file gets those bytes
                 // carried in instead, and the outside reference is cleared.
@@ -836,8 +836,7 @@ namespace OutwardConstructionKit.Extractor
 
                 HashSet<int> held = new HashSet<int>(Read(level.ById[level.GameObjectOf[t]], level.File)["m_Component.Array"].Children
                     .Select(c => level.ById[c["component.m_PathID"].AsLong].TypeId));
-                // Classes 205, 33 and 143 are LOD group, mesh filter and character controller.
-                if (parent.Length > 0 && (held.Contains(205) || held.Contains(33) || held.Contains(143)))
+                if (parent.Length > 0 && (held.Contains(LOD_GROUP) || held.Contains(MESH_FILTER) || held.Contains(CHARACTER_CONTROLLER)))
                 {
                     found.Add(path);
                     return;
