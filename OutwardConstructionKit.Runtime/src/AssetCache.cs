@@ -97,8 +97,8 @@ namespace OutwardConstructionKit.Runtime
                 .Concat(r.Manifest.enemies.Select(e => new { scene = e.scene, path = e.path }))
                 .Concat(RegionManifest.EnvironmentParts.Where(_ => !string.IsNullOrEmpty(r.Manifest.environmentDonor))
                     .Select(part => new { scene = r.Manifest.environmentDonor, path = part }))
-                .Concat(r.Manifest.water.Select(w => new { scene = w.scene, path = "#water" }))
-                .Concat(r.Manifest.water.Select(w => new { scene = w.scene, path = "#watersource" }))
+                .Concat(r.Manifest.water.Select(w => new { scene = w.scene, path = RegionManifest.WATER_KEY }))
+                .Concat(r.Manifest.water.Select(w => new { scene = w.scene, path = RegionManifest.WATER_SOURCE_KEY }))
                 .Concat(r.Manifest.groundLayers.Select(g => new { scene = g.scene, path = RegionManifest.TextureKey(g.diffuse) }))
                 .Concat(r.Manifest.groundLayers.Where(g => g.normal.Length > 0)
                     .Select(g => new { scene = g.scene, path = RegionManifest.TextureKey(g.normal) }))).Distinct()
@@ -126,11 +126,11 @@ namespace OutwardConstructionKit.Runtime
 
                     // The names beginning with # are reserved keys for whole-scene pieces, not
                     // paths inside the scene.
-                    if (want.path == "#environment")
-                        totalBytes += builder.BuildPruned(prefix, "Environment", EnvironmentDonor.KeepChildren, "Season", file).Bytes;
-                    else if (want.path == "#water")
+                    if (want.path == RegionManifest.ENVIRONMENT_KEY)
+                        totalBytes += builder.BuildPruned(prefix, EnvironmentDonor.ENVIRONMENT, EnvironmentDonor.KeepChildren, "Season", file).Bytes;
+                    else if (want.path == RegionManifest.WATER_KEY)
                         totalBytes += builder.BuildScriptHolder(prefix, "WaterRender", largest: true, outputFile: file).Bytes;
-                    else if (want.path == "#watersource")
+                    else if (want.path == RegionManifest.WATER_SOURCE_KEY)
                         totalBytes += builder.BuildScriptHolder(prefix, "WaterSource", largest: false, outputFile: file).Bytes;
                     else if (RegionManifest.IsTextureKey(want.path, out string textureFile))
                         totalBytes += builder.BuildTexturePointer(prefix, textureFile, file).Bytes;
@@ -219,7 +219,7 @@ namespace OutwardConstructionKit.Runtime
             }
 
             // Every built bundle stores its prefab under this one fixed name.
-            loaded = bundle.LoadAsset<GameObject>("assets/ock/extracted.prefab");
+            loaded = bundle.LoadAsset<GameObject>(BundleBuilder.PREFAB_PATH);
             // The bundle stays open: unloading it would take the prefab with it.
             s_open[file] = bundle;
             s_prefabs[file] = loaded;
@@ -284,7 +284,7 @@ namespace OutwardConstructionKit.Runtime
             }
 
             // Pointer bundles hold one asset under this fixed name, whatever its type.
-            return bundle.LoadAsset<T>("assets/ock/extracted.pointer");
+            return bundle.LoadAsset<T>(BundleBuilder.POINTER_PATH);
         }
 
         /// <summary>

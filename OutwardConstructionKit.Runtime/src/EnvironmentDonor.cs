@@ -27,7 +27,7 @@ namespace OutwardConstructionKit.Runtime
 
         // The manifest writes the environment root as "#environment"; the
         // scene holds it as "Environment".
-        private static string NameOf(string part) => part == "#environment" ? ENVIRONMENT : part;
+        private static string NameOf(string part) => part == RegionManifest.ENVIRONMENT_KEY ? ENVIRONMENT : part;
 
         // Templates cloned from each donor scene, one per part found.
         private static readonly Dictionary<string, List<GameObject>> s_templates = new Dictionary<string, List<GameObject>>();

@@ -42,7 +42,7 @@ namespace OutwardConstructionKit.Runtime
         };
 
         // Environment children of a donor scene.
-        public static readonly string[] EnvironmentParts = { "AudioManager", "#environment", "Main Camera" };
+        public static readonly string[] EnvironmentParts = { "AudioManager", ENVIRONMENT_KEY, "Main Camera" };
 
         // Region fields.
         public string environmentDonor;

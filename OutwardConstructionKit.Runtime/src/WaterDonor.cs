@@ -178,7 +178,7 @@ namespace OutwardConstructionKit.Runtime
         {
             // Repeats Harvest's preparation on a cached asset; the copy is added to temporary and
             // so lives only for this Place call.
-            GameObject found = AssetCache.Load(scene, "#water");
+            GameObject found = AssetCache.Load(scene, RegionManifest.WATER_KEY);
             if (found == null)
             {
                 return null;
@@ -228,7 +228,7 @@ namespace OutwardConstructionKit.Runtime
         private static void AddWaterSource(
             Scene scene, Region region, RegionManifest.WaterReference reference, int index)
         {
-            GameObject found = AssetCache.Load(reference.scene, "#watersource");
+            GameObject found = AssetCache.Load(reference.scene, RegionManifest.WATER_SOURCE_KEY);
             // The cache wins here as well; with neither, the plane stays without a way to drink or
             // collect.
             if (found == null && !s_sources.TryGetValue(reference.scene, out found))
