@@ -106,8 +106,7 @@ namespace OutwardConstructionKit.Extractor
             bundle = manager.LoadBundleFile(new MemoryStream(m_template), TEMPLATE_RESOURCE);
             // The first entry that is not a resource file is the serialized file.
             entry = bundle.file.BlockAndDirInfo.DirectoryInfos.First(d => !d.Name.EndsWith(".resS") && !d.Name.EndsWith(".resource"));
-            AssetsFileInstance inst = manager.LoadAssetsFileFromBundle(bundle, entry.Name, false);
-            return inst.file;
+            return manager.LoadAssetsFileFromBundle(bundle, entry.Name, false).file;
         }
 
         private AssetTypeValueField Read(AssetFileInfo info, AssetsFile file)

@@ -60,7 +60,7 @@ namespace OutwardConstructionKit.Extractor
                 TypeStrOffset = AddString(typeName, strings, local),
                 NameStrOffset = AddString(field.Name, strings, local),
                 Index = (uint)nodes.Count,
-                MetaFlags = (uint)((IsAligned(field) ? ALIGN_FLAG : 0) | (level == 0 ? ROOT_FLAG : 0)),
+                MetaFlags = (IsAligned(field) ? ALIGN_FLAG : 0) | (level == 0 ? ROOT_FLAG : 0),
             };
             nodes.Add(node);
 

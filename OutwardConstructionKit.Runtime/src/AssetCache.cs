@@ -76,7 +76,6 @@ namespace OutwardConstructionKit.Runtime
             if (!KitPlugin.Instance.UseCache.Value)
                 return;
 
-            string dataPath = Application.dataPath;
             // The root is set before the early returns below, so Has and Load work even when
             // nothing needs building.
             s_root = Path.Combine(Path.Combine(BepInEx.Paths.BepInExRootPath, FOLDER), CacheName());
@@ -113,7 +112,7 @@ namespace OutwardConstructionKit.Runtime
             long totalBytes = 0;
 
             // One builder for everything.
-            var builder = new BundleBuilder(dataPath);
+            var builder = new BundleBuilder(Application.dataPath);
 
             foreach (var want in wanted)
             {

@@ -73,7 +73,7 @@ namespace OutwardConstructionKit.Runtime
 
         private static long[] ReadMemory()
         {
-            long[] memory =  new long[] 
+            return new long[]
             {
                 Profiler.GetTotalAllocatedMemoryLong(),
                 Profiler.GetTotalReservedMemoryLong(),
@@ -81,8 +81,6 @@ namespace OutwardConstructionKit.Runtime
                 Profiler.GetMonoUsedSizeLong(),
                 Profiler.GetMonoHeapSizeLong()
             };
-
-            return memory;  
         }
 
 
@@ -99,7 +97,7 @@ namespace OutwardConstructionKit.Runtime
             for (int i = 0; i < kinds.Length; i++)
             {
                 // Integer MB division truncates, so changes under 1 MB show as 0.
-                KitPlugin.Log.LogMessage((object)string.Format("Memory, {0}: {1} MB, {2:+0;-0;0} MB since before the donors.", 
+                KitPlugin.Log.LogMessage(string.Format("Memory, {0}: {1} MB, {2:+0;-0;0} MB since before the donors.", 
                     kinds[i], current[i] / (1024 * 1024), (current[i] - m_memoryBefore[i]) / (1024 * 1024)));
             }
                 
@@ -111,7 +109,7 @@ namespace OutwardConstructionKit.Runtime
                 .OrderByDescending(g => g.Added)
                 .Take(TOP_HOLDERS)
                 .Select(g => g.Key + " +" + g.Added);
-            KitPlugin.Log.LogMessage((object)("Objects added, by type: " + string.Join(", ", added.ToArray())));
+            KitPlugin.Log.LogMessage("Objects added, by type: " + string.Join(", ", added.ToArray()));
             
             // Keyed by instance ID so holders can be tallied without keeping extra references to
             // the textures.
@@ -138,13 +136,13 @@ namespace OutwardConstructionKit.Runtime
 
             LogTallies("Held by script field", heldByField, kept);
 
-            KitPlugin.Log.LogMessage((object)string.Format("Walked {0} script objects. Destroyed objects still referenced: {1}",
+            KitPlugin.Log.LogMessage(string.Format("Walked {0} script objects. Destroyed objects still referenced: {1}",
                 walked, string.Join(", ", destroyed.OrderByDescending(d => d.Value).Take(TOP_HOLDERS).Select(d => d.Key + " " + d.Value).ToArray())));
 
             // Textures held only by something the walk never reached, or reached after the cap,
             // also land here.
             var nobody = kept.Values.Where(t => !claimed.Contains(t.GetInstanceID())).ToList();
-            KitPlugin.Log.LogMessage((object)string.Format("Kept textures nothing was found holding: {0}, about {1} MB. Largest: {2}",
+            KitPlugin.Log.LogMessage(string.Format("Kept textures nothing was found holding: {0}, about {1} MB. Largest: {2}",
                 nobody.Count, nobody.Sum(Estimate) / (1024 * 1024),
                 string.Join(", ", nobody.OrderByDescending(Estimate).Take(TOP_COUNT).Select(t => t.name).ToArray())));
         }
@@ -179,7 +177,7 @@ namespace OutwardConstructionKit.Runtime
             // largest first.
             foreach (var entry in tally.OrderByDescending(e => e.Value.Sum(id => Estimate(kept[id]))).Take(TOP_HOLDERS))
             {
-                KitPlugin.Log.LogMessage((object)string.Format("{0} {1}: {2} textures, about {3} MB, including {4}.", title, entry.Key, entry.Value.Count,
+                KitPlugin.Log.LogMessage(string.Format("{0} {1}: {2} textures, about {3} MB, including {4}.", title, entry.Key, entry.Value.Count,
                     entry.Value.Sum(id => Estimate(kept[id])) / (1024 * 1024), string.Join(", ", entry.Value.Select(id => kept[id].name).Take(3).ToArray())));
             }
         }
@@ -342,16 +340,16 @@ namespace OutwardConstructionKit.Runtime
 
             foreach (var group in kept.GroupBy(Kind))
             {
-                KitPlugin.Log.LogMessage((object)string.Format("Kept {0}: {1} assets, about {2} MB.", group.Key, group.Count(), group.Sum(Estimate) / (1024 * 1024)));
+                KitPlugin.Log.LogMessage(string.Format("Kept {0}: {1} assets, about {2} MB.", group.Key, group.Count(), group.Sum(Estimate) / (1024 * 1024)));
             }
 
             string largest = string.Join(", ", kept.OrderByDescending(Estimate).Take(TOP_COUNT).Select(a => string.Format("{0} ({1} MB)", a.name, Estimate(a) / (1024 * 1024))).ToArray());
-            KitPlugin.Log.LogMessage((object)("Largest kept: " + largest));
+            KitPlugin.Log.LogMessage("Largest kept: " + largest);
 
             // Only characters in a loaded scene count; prefab characters held as assets are
             // excluded.
             var left = Resources.FindObjectsOfTypeAll<Character>().Where(c => !m_seen.Contains(c.GetInstanceID()) && c.gameObject.scene.IsValid()).ToList();
-            KitPlugin.Log.LogMessage((object)string.Format("Characters left behind by donors: {0}. {1}", left.Count,
+            KitPlugin.Log.LogMessage(string.Format("Characters left behind by donors: {0}. {1}", left.Count,
                 string.Join(", ", left.Take(TOP_COUNT).Select(c => c.name).ToArray())));
         }
 

@@ -108,8 +108,7 @@ namespace OutwardConstructionKit.Runtime
                 // item back to it.
                 placed.SetHolderUID(new UID(UID_PREFIX + pair.Key + "-" + (string)UID.Generate()));
 
-                var spot = placed.transform;
-                spot.SetPositionAndRotation(item.position, Quaternion.Euler(item.rotation));
+                placed.transform.SetPositionAndRotation(item.position, Quaternion.Euler(item.rotation));
                 placed.SetStuck(true);
                 // Recorded only once the item exists and sits in place.
                 s_placed.Add(pair.Key);

@@ -111,7 +111,7 @@ namespace OutwardConstructionKit.Runtime
         {
             // A null isCached is replaced by one that reports nothing cached, so every referenced
             // scene is listed.
-            var cached = isCached ?? ((Func<string, string, bool>)((scene, path) => false));
+            var cached = isCached ?? ((scene, path) => false);
             return new[] {
                     string.IsNullOrEmpty(environmentDonor) || EnvironmentParts.All(part => cached(environmentDonor, part)) ? new string[0] : new[] { environmentDonor }, // The whole set of pieces, per part.
                     props.Where(p => !cached(p.scene, p.path)).Select(p => p.scene),                                           // The props.
