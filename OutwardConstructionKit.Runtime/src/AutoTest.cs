@@ -163,7 +163,7 @@ namespace OutwardConstructionKit.Runtime
             UnityEngine.UI.Button continueButton = null;
             // One callback shared by most steps; each step sets ok, and it is checked straight
             // after.
-            Action<bool> gotMenu = r => ok = r;
+            Action<bool> stepDone = r => ok = r;
             yield return WaitFor(() =>
             {
                 menu = Resources.FindObjectsOfTypeAll<MainScreen>().FirstOrDefault(m => m.gameObject.activeInHierarchy);
@@ -180,7 +180,7 @@ namespace OutwardConstructionKit.Runtime
                 if (StartupVideo.StartupVideoWillPlay || MenuManager.Instance.IsStartupVideoActive)
                     return false;
                 return continueButton != null && continueButton.gameObject.activeInHierarchy && continueButton.interactable;
-            }, "the main menu is ready", gotMenu);
+            }, "the main menu is ready", stepDone);
             if (!ok) yield break;
 
             SetMenuInput(false);
@@ -224,10 +224,10 @@ namespace OutwardConstructionKit.Runtime
             // The transition scene is excluded, since a player and a finished load can show up
             // there before the real scene.
             yield return WaitFor(() => Player() != null && Loaded() &&
-                UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != TRANSITION_SCENE, "the character is in the world", gotMenu);
+                UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != TRANSITION_SCENE, "the character is in the world", stepDone);
             if (!ok) yield break;
 
-            yield return PressAnyKey(gotMenu);
+            yield return PressAnyKey(stepDone);
             if (!ok) yield break;
 
             // A single visit goes there and leaves the game to a person.
@@ -247,7 +247,7 @@ namespace OutwardConstructionKit.Runtime
                 yield return new WaitForSecondsRealtime(1f);
                 // After this, the game is left running for a person and Application.Quit is never
                 // reached, whatever "stay" says.
-                yield return Travel(target.SceneName, 0, gotMenu);
+                yield return Travel(target.SceneName, 0, stepDone);
                 if (ok) Log("FINISHED, in " + visit + ", for a person to play.");
                 if (ok && request.Contains("trydoor")) yield return TryUsing();
                 yield break;
@@ -261,7 +261,7 @@ namespace OutwardConstructionKit.Runtime
             string startIn = request.Where(l => l.StartsWith("startin ")).Select(l => l.Substring(8).Trim()).FirstOrDefault();
             if (startIn != null && startIn != UnityEngine.SceneManagement.SceneManager.GetActiveScene().name)
             {
-                yield return Travel(startIn, 0, gotMenu);
+                yield return Travel(startIn, 0, stepDone);
                 if (!ok) yield break;
                 yield return new WaitForSecondsRealtime(3f);
             }
@@ -290,7 +290,7 @@ namespace OutwardConstructionKit.Runtime
                 if (region == null) { Log($"FAIL no region called '{id}'."); continue; }
                 if (!region.CanLoad) { Log($"'{id}' can't load, so it's left closed, and isn't visited."); continue; }
 
-                yield return Travel(region.SceneName, 0, gotMenu);
+                yield return Travel(region.SceneName, 0, stepDone);
                 if (!ok) yield break;
 
                 Log($"In {id}, at memory {SceneExtractor.PrivateMemory() / 1048576} MB.");
@@ -318,7 +318,7 @@ namespace OutwardConstructionKit.Runtime
                 ProloguePanel defeatScreen = null;
                 // The defeat screen is found by being displayed, and kept for its own continue
                 // below.
-                yield return WaitFor(() => (defeatScreen = Resources.FindObjectsOfTypeAll<ProloguePanel>().FirstOrDefault(p => p.IsDisplayed)) != null, "the defeat screen is showing", gotMenu);
+                yield return WaitFor(() => (defeatScreen = Resources.FindObjectsOfTypeAll<ProloguePanel>().FirstOrDefault(p => p.IsDisplayed)) != null, "the defeat screen is showing", stepDone);
                 if (!ok) yield break;
                 yield return new WaitForSecondsRealtime(2f);
                 yield return Screenshot("defeat_screen");
@@ -335,7 +335,7 @@ namespace OutwardConstructionKit.Runtime
                 if (!returned) yield break;
 
                 // The load after respawning waits for a key like any other.
-                yield return PressAnyKey(gotMenu);
+                yield return PressAnyKey(stepDone);
                 if (!ok) yield break;
                 yield return new WaitForSecondsRealtime(3f);
 
@@ -348,7 +348,7 @@ namespace OutwardConstructionKit.Runtime
             // Without "endinregion" the run travels back home, and this triggers the game's save.
             if (visits.Length > 0 && !request.Contains("endinregion"))
             {
-                yield return Travel(home, 0, gotMenu);
+                yield return Travel(home, 0, stepDone);
                 if (!ok) yield break;
                 Log($"Back in {home}, so the game saved on the way, at memory {SceneExtractor.PrivateMemory() / 1048576} MB.");
                 Player().Invincible = false;

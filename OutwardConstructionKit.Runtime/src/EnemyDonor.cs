@@ -111,13 +111,13 @@ namespace OutwardConstructionKit.Runtime
 
         private static void ReadEnableDistances(Scene scene)
         {
-            AISquadManager decks = scene.GetRootGameObjects()
+            AISquadManager squads = scene.GetRootGameObjects()
                 .SelectMany(r => r.GetComponentsInChildren<AISquadManager>(true))
                 .FirstOrDefault();
             // Vector2.Max takes each component separately, so across several donor scenes the
             // widest distances win. The starting value of (-1, -1) loses to any real reading.
-            if (decks != null)
-                s_enableDistances = Vector2.Max(s_enableDistances, decks.AIEnableDistances);
+            if (squads != null)
+                s_enableDistances = Vector2.Max(s_enableDistances, squads.AIEnableDistances);
         }
 
         private static string PathOf(Transform t) =>
@@ -307,8 +307,8 @@ namespace OutwardConstructionKit.Runtime
             // Disablers are removed only when the AI instantiates its own. Otherwise the clone
             // keeps the ones it has.
             if (characterAI != null && characterAI.InstantiateCharAIDisable)
-                foreach (CharAIDisable op in clone.GetComponents<CharAIDisable>())
-                    UnityEngine.Object.DestroyImmediate(op);
+                foreach (CharAIDisable disabler in clone.GetComponents<CharAIDisable>())
+                    UnityEngine.Object.DestroyImmediate(disabler);
 
             foreach (QuestEventOnDeath q in clone.GetComponentsInChildren<QuestEventOnDeath>(true))
                 UnityEngine.Object.DestroyImmediate(q);

@@ -76,14 +76,14 @@ namespace OutwardConstructionKit.Runtime
             // Raised by half its 2.8 height so its bottom sits at the door's origin.
             slab.transform.localPosition = new Vector3(0f, 1.4f, 0f);
             slab.transform.localScale = new Vector3(1.6f, 2.8f, 0.2f);
-            Renderer slab_renderer = slab.GetComponent<Renderer>();
+            Renderer renderer = slab.GetComponent<Renderer>();
             Shader standard = Shader.Find("Standard");
             if (standard != null)
             {
-                slab_renderer.material = new Material(standard);
+                renderer.material = new Material(standard);
             }
             // Without the Standard shader the default material is tinted instead.
-            slab_renderer.material.color = new Color(0.25f, 0.45f, 0.75f);
+            renderer.material.color = new Color(0.25f, 0.45f, 0.75f);
         }
     }
 }

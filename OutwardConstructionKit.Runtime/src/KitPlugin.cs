@@ -249,14 +249,14 @@ namespace OutwardConstructionKit.Runtime
                 return;
             }
 
-            Transform avatar = manager.SpawnPoints[0];
-            Vector3 toward = avatar.forward;
+            Transform spawnPoint = manager.SpawnPoints[0];
+            Vector3 toward = spawnPoint.forward;
             toward.y = 0f;
             // A spawn point facing straight up or down has almost no flat direction; forward is
             // used then so normalizing doesn't divide by near zero.
             toward = toward.sqrMagnitude < 0.01f ? Vector3.forward : toward.normalized;
 
-            Vector3 position = avatar.position + toward * 2.5f;
+            Vector3 position = spawnPoint.position + toward * 2.5f;
             // Cast from 2 up over 6 down, so ground from 2 above to 4 below the guess is found;
             // otherwise the spawn's height is kept.
             if (Physics.Raycast(position + Vector3.up * 2f, Vector3.down,

@@ -126,28 +126,28 @@ namespace OutwardConstructionKit.Runtime
                 }
                 try
                 {
-                    GameObject v = UnityEngine.Object.Instantiate(template);
-                    v.name = template.name;
-                    SceneManager.MoveGameObjectToScene(v, scene);
-                    Vector3 s = template.transform.localScale;
+                    GameObject plane = UnityEngine.Object.Instantiate(template);
+                    plane.name = template.name;
+                    SceneManager.MoveGameObjectToScene(plane, scene);
+                    Vector3 scale = template.transform.localScale;
                     // The mesh is built in local units, so the size in metres is divided by the
                     // scale: 20 m at scale 2 gives a 10-unit mesh.
-                    v.GetComponent<MeshFilter>().sharedMesh = BuildMesh(reference.size.x / s.x, reference.size.z / s.z);
-                    v.transform.position = reference.position;
-                    v.transform.rotation = Quaternion.Euler(0f, reference.rotationY, 0f);
+                    plane.GetComponent<MeshFilter>().sharedMesh = BuildMesh(reference.size.x / scale.x, reference.size.z / scale.z);
+                    plane.transform.position = reference.position;
+                    plane.transform.rotation = Quaternion.Euler(0f, reference.rotationY, 0f);
                     // Instantiate gave the template's local scale only when the template was
                     // unparented; set again so it holds either way.
-                    v.transform.localScale = s;
+                    plane.transform.localScale = scale;
                     // The new mesh has no lightmap UVs, so the lightmap is switched off.
-                    v.GetComponent<Renderer>().lightmapIndex = -1;
-                    AddSplashCollider(v, reference.size.x / s.x, reference.size.z / s.z);
+                    plane.GetComponent<Renderer>().lightmapIndex = -1;
+                    AddSplashCollider(plane, reference.size.x / scale.x, reference.size.z / scale.z);
                     // Runs after the plane is placed; if placing throws, this water gets no source
                     // either.
                     AddWaterSource(scene, region, reference, index);
 
                     KitPlugin.Detail(string.Format(
                         "Water placed at {0}, {1} by {2} m, at scale {3}.",
-                        reference.position, reference.size.x, reference.size.z, s));
+                        reference.position, reference.size.x, reference.size.z, scale));
                 }
                 catch (Exception error)
                 {
